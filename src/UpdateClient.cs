@@ -316,7 +316,7 @@ namespace Dalmemex.Tools
 							string Filename = cUp.Plugin[i].DownloadPfad.Substring(pos);
 							_OnUpdate("Download: " + cUp.Plugin[i].Name);
 							// Datei runterladen
-							DownloadPluginFile(cUp.Plugin[i].DownloadPfad,SourceDir + "\\" + Filename);
+							DownloadPluginFile(cUp.Plugin[i].DownloadPfad,SourceDir + Path.DirectorySeparatorChar + Filename);
 							// run Vorher anstossen
 							for(int j=0;j<cUp.Plugin[i].Run.Length;j++)
 							{
@@ -449,25 +449,25 @@ namespace Dalmemex.Tools
 					{
 						_OnDownload(cFiles,i);
 						// if file exsist , then compare MD5 hash
-						if (File.Exists(SourceDir + "\\" + cUp.Files[i].Name))
+						if (File.Exists(SourceDir + Path.DirectorySeparatorChar + cUp.Files[i].Name))
 						{
 							// get local hash
-							string _localHash = GetFileHash(SourceDir + "\\" + cUp.Files[i].Name);
+							string _localHash = GetFileHash(SourceDir + Path.DirectorySeparatorChar + cUp.Files[i].Name);
 							if (_localHash != cUp.Files[i].MD5HASH)
 							{
 								// not equal, we need an update
 								_OnUpdate("Update file:" + cUp.Files[i].Name);
-								if (!DownloadFile(AppId, debug, cUp.Files[i].Name, SourceDir + "\\" + cUp.Files[i].Name, cUp.Files[i].LastWriteTime))
+								if (!DownloadFile(AppId, debug, cUp.Files[i].Name, SourceDir + Path.DirectorySeparatorChar + cUp.Files[i].Name, cUp.Files[i].LastWriteTime))
 								{
 									// if File could not be downloaded, abort now;
 									break;
 								}
 							} 
-							else if (File.GetLastWriteTime(SourceDir + "\\" + cUp.Files[i].Name)!=cUp.Files[i].LastWriteTime)
+							else if (File.GetLastWriteTime(SourceDir + Path.DirectorySeparatorChar + cUp.Files[i].Name)!=cUp.Files[i].LastWriteTime)
 							{
 								// Hash is equal, but lastwriteTime is not the same, we need an update
 								_OnUpdate("Update file:" + cUp.Files[i].Name);
-								if (!DownloadFile(AppId, debug, cUp.Files[i].Name, SourceDir + "\\" + cUp.Files[i].Name, cUp.Files[i].LastWriteTime))
+								if (!DownloadFile(AppId, debug, cUp.Files[i].Name, SourceDir + Path.DirectorySeparatorChar + cUp.Files[i].Name, cUp.Files[i].LastWriteTime))
 								{
 									// if File could not be downloaded, abort now;
 									break;
@@ -477,7 +477,7 @@ namespace Dalmemex.Tools
 						else
 						{
 							_OnUpdate(cUp.Files[i].Name);
-							if (!DownloadFile(AppId, debug, cUp.Files[i].Name, SourceDir + "\\" + cUp.Files[i].Name, cUp.Files[i].LastWriteTime))
+							if (!DownloadFile(AppId, debug, cUp.Files[i].Name, SourceDir + Path.DirectorySeparatorChar + cUp.Files[i].Name, cUp.Files[i].LastWriteTime))
 							{
 								// if File could not be downloaded, abort now;
 								break;
@@ -545,7 +545,7 @@ namespace Dalmemex.Tools
 								// incl Subdir anlegen und bereits vorhandene falsche Updates überschreiben ! 
 								if(_strUpdatePath==null || _strUpdatePath.Length==0)
 								{
-									_strUpdatePath = Path.GetDirectoryName(FileName) + "\\"  + DateTime.Now.ToString("yyMMdd") ;
+									_strUpdatePath = Path.GetDirectoryName(FileName) + Path.DirectorySeparatorChar  + DateTime.Now.ToString("yyMMdd") ;
 									if(Directory.Exists(_strUpdatePath))
 									{
 										// wir haben bereits ein Unterverzeichnis mit folgendem Namen -> Enden z.B.  _0115.01 anhängen
@@ -556,7 +556,7 @@ namespace Dalmemex.Tools
 									Directory.CreateDirectory(_strUpdatePath);
 									this._OnCreateSubDir(_strUpdatePath);
 								}
-								string _strUpdateToThisPath=_strUpdatePath + "\\" +  Path.GetFileName(FileName) ;
+								string _strUpdateToThisPath=_strUpdatePath + Path.DirectorySeparatorChar +  Path.GetFileName(FileName) ;
 								if(File.Exists(_strUpdateToThisPath))
 									File.Delete(_strUpdateToThisPath);
 								File.Move(FileName,_strUpdateToThisPath);
@@ -649,9 +649,9 @@ namespace Dalmemex.Tools
 				
 				string pfad="";
 				if(_run.Pfad == null || _run.Pfad == "")
-					pfad = SourceDir + "\\";
+					pfad = SourceDir + Path.DirectorySeparatorChar;
 				else 
-					pfad = _run.Pfad + "\\";
+					pfad = _run.Pfad + Path.DirectorySeparatorChar;
 				pfad+=_run.Name;
 			
 				if(_run.Typ.ToLower()=="file")
