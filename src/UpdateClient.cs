@@ -342,6 +342,8 @@ namespace Dalmemex.Tools
 			long iMaximum = iKB100;
 			if(ws.ContentLength > 0)
 				iMaximum=ws.ContentLength;
+			// Antwort schließen, sonst bleibt die Verbindung belegt und der nächste Download wartet bis zum Timeout
+			ws.Close();
 			
 			WebClient wc = new WebClient();
 			System.IO.Stream data = wc.OpenRead(Url);
