@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -279,6 +280,31 @@ namespace Dalmemex.Tools.Tests
 			Assert.Equal("app.txt",async.Files[0].Name);
 			Assert.Equal(sync.Files[0].MD5HASH,async.Files[0].MD5HASH);
 			Assert.Equal(sync.Files.Length,async.Files.Length);
+		}
+
+		[Fact]
+		public void CheckInstance_StopsCheckWhileProcessOfTheSameNameRuns()
+		{
+			WriteFile(Path.Combine(_AppDir,"app.txt"),"app",ServerTime);
+			string sleep = Path.Combine(_Root,Process.GetCurrentProcess().ProcessName);
+			File.Copy("/bin/sleep",sleep);
+			Process other = Process.Start(sleep,"60");
+			try
+			{
+				UpdateClient uc = new UpdateClient(_Url);
+				Assert.True(uc.CheckInstance());
+				bool finished = false;
+				uc.OnFinish += delegate { finished = true; };
+				Assert.False(Check(uc,"x"));
+				Assert.True(finished);
+				Assert.False(Directory.Exists(_SourceDir));
+			}
+			finally
+			{
+				other.Kill();
+				other.WaitForExit();
+			}
+			Assert.False(new UpdateClient(_Url).CheckInstance());
 		}
 	}
 }
