@@ -1,6 +1,5 @@
 // Example: uses Dalmemex.UpdateClient as a program would and prints what its events report.
 using System;
-using Dalmemex.Tools;
 
 namespace Dalmemex.Tools.Example
 {

@@ -1,5 +1,4 @@
 using System.Net;
-using Dalmemex.Tools;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

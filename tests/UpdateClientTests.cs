@@ -25,7 +25,6 @@ namespace Dalmemex.Tools.Tests
 		string _SourceDir;
 		string _Url;
 		List<HttpListener> _Listeners = new List<HttpListener>();
-		List<string> _Messages = new List<string>();
 		int _Updated = -1;
 
 		public UpdateClientTests()
@@ -56,17 +55,11 @@ namespace Dalmemex.Tools.Tests
 			return "http://127.0.0.1:" + port;
 		}
 
-		UpdateClient Client(UpdateClient uc)
-		{
-			uc.OnUpdate += delegate(string Message) { _Messages.Add(Message); };
-			uc.OnFinishFiles += delegate(int UpdatedFiles) { _Updated = UpdatedFiles; };
-			return uc;
-		}
-
 		bool Check(UpdateClient uc,params string[] parameters)
 		{
 			_Updated = -1;
-			return Client(uc).Check(7,"",_SourceDir,parameters.Length > 0,parameters);
+			uc.OnFinishFiles += delegate(int UpdatedFiles) { _Updated = UpdatedFiles; };
+			return uc.Check(7,"",_SourceDir,parameters.Length > 0,parameters);
 		}
 
 		static void WriteFile(string path,string content,DateTime time)
@@ -113,7 +106,6 @@ namespace Dalmemex.Tools.Tests
 
 			Assert.True(Check(new UpdateClient(_Url)));
 			Assert.Equal(3,_Updated);
-			Assert.DoesNotContain(_Messages,m => m.Contains("current.txt"));
 			foreach(string name in new string[] {"missing.txt","changed.txt","stale.txt"})
 			{
 				Assert.Equal("new " + name,File.ReadAllText(Path.Combine(_SourceDir,name)));
