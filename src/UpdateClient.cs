@@ -347,7 +347,7 @@ namespace Dalmemex.Tools
 			
 			WebClient wc = new WebClient();
 			System.IO.Stream data = wc.OpenRead(Url);
-			System.IO.FileStream fstream = System.IO.File.OpenWrite(dest);
+			System.IO.FileStream fstream = System.IO.File.Create(dest);
 			int iCurrent = 0;
 			byte [] bRead = new byte[2040];
 			int iAnz=0;
@@ -567,7 +567,8 @@ namespace Dalmemex.Tools
 						}
 						catch
 						{
-							DialogResult rc =  MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\nBitte beenden Sie die Anwendung." ,"", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning);
+							// ohne Oberfläche nicht fragen, sondern abbrechen
+							DialogResult rc = _bNoGui ? DialogResult.Cancel : MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\nBitte beenden Sie die Anwendung." ,"", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning);
 							if(rc!=DialogResult.Retry)
 								return 99;
 							
@@ -678,11 +679,10 @@ namespace Dalmemex.Tools
 				else if(_run.Typ.ToLower()=="assembly")
 				{
 					Assembly ass = System.Reflection.Assembly.LoadFrom(pfad);
-					object[] obj = new object[1];
-					if(_run.Parameter!="")
-						obj[0]=_run.Parameter;
-					else 
-						obj[0] = null;
+					// Main(string[] args) bekommt die Parameter durch Leerzeichen getrennt, Main() keine
+					object[] obj = new object[ass.EntryPoint.GetParameters().Length];
+					if(obj.Length > 0)
+						obj[0] = (_run.Parameter + "").Split(new char[] {' '},StringSplitOptions.RemoveEmptyEntries);
 					ass.EntryPoint.Invoke(ass.EntryPoint.GetType(),obj);
 				}
 			}
@@ -791,7 +791,7 @@ namespace Dalmemex.Tools
 						{
 							try
 							{
-								soap.UploadData(i++,bLastByte);
+								soap.UploadData(i,bLastByte);
 								if(OnUploadFile != null)
 								{
 									// Fortschritt anzeigen
@@ -799,6 +799,8 @@ namespace Dalmemex.Tools
 									dPercent/=binR.BaseStream.Length;
 									OnUploadFile(dPercent);
 								}
+								// nächste Teilnummer erst nach Erfolg, ein wiederholter Teil behält seine Nummer
+								i++;
 								j=-1;
 							}
 							catch(Exception ex)

@@ -59,7 +59,26 @@ namespace Dalmemex.Tools.Tests
 		{
 			_Updated = -1;
 			uc.OnFinishFiles += delegate(int UpdatedFiles) { _Updated = UpdatedFiles; };
-			return uc.Check(7,"",_SourceDir,parameters.Length > 0,parameters);
+			// a dialog would block the check for good: run it on a thread of its own and fail after 30 s
+			bool rc = false;
+			Exception error = null;
+			Thread t = new Thread(delegate()
+			{
+				try
+				{
+					rc = uc.Check(7,"",_SourceDir,parameters.Length > 0,parameters);
+				}
+				catch(Exception ex)
+				{
+					error = ex;
+				}
+			});
+			t.IsBackground = true;
+			t.Start();
+			Assert.True(t.Join(30000),"Check is blocked, by a dialog or otherwise");
+			if(error != null)
+				throw error;
+			return rc;
 		}
 
 		static void WriteFile(string path,string content,DateTime time)
@@ -74,7 +93,7 @@ namespace Dalmemex.Tools.Tests
 			File.WriteAllText(Path.Combine(_AppDir,Server.DataFile),"<cUpdate xmlns='http://soap.dalmemex.de/updateservice/Main.asmx'>" + entries + "</cUpdate>");
 		}
 
-		// a program that writes its arguments to <first argument>.log beside itself, or to assembly.log without any
+		// a program that writes its arguments to <first argument>.log beside itself
 		static void CompileTool(string path)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -82,7 +101,7 @@ namespace Dalmemex.Tools.Tests
 			p.GenerateExecutable = true;
 			p.OutputAssembly = path;
 			CompilerResults r = new CSharpCodeProvider().CompileAssemblyFromSource(p,"using System.IO; class Tool { static void Main(string[] a) { "
-				+ "File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Tool).Assembly.Location),(a == null ? \"assembly\" : a[0]) + \".log\"),a == null ? \"\" : string.Join(\" \",a)); } }");
+				+ "File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Tool).Assembly.Location),a[0] + \".log\"),string.Join(\" \",a)); } }");
 			Assert.Empty(r.Errors);
 		}
 
@@ -155,10 +174,10 @@ namespace Dalmemex.Tools.Tests
 		{
 			CompileTool(Path.Combine(_AppDir,"tool.exe"));
 			DataFile("<Run><cRun><Typ>File</Typ><Name>tool.exe</Name><Parameter>run p1</Parameter></cRun>"
-				+ "<cRun><Typ>Assembly</Typ><Name>tool.exe</Name><Parameter></Parameter></cRun></Run>");
+				+ "<cRun><Typ>Assembly</Typ><Name>tool.exe</Name><Parameter>asm p1</Parameter></cRun></Run>");
 
 			Assert.True(Check(new UpdateClient(_Url),"x","y"));
-			Assert.Equal("",WaitForLog("assembly"));
+			Assert.Equal("asm p1",WaitForLog("asm"));
 			Assert.Equal("run p1 x y",WaitForLog("run"));
 		}
 
@@ -173,8 +192,12 @@ namespace Dalmemex.Tools.Tests
 			DataFile("<Plugin>" + string.Format(plugin,"fileplugin","tool.exe","File","%UPDATE_TEST_DIR%/missing.marker")
 				+ string.Format(plugin,"regplugin","tool.exe","Reg","HKEY_CURRENT_USER\\Software\\DalmemexUpdateTest\\Missing")
 				+ string.Format(plugin,"installedplugin","none.exe","File","%UPDATE_TEST_DIR%/installed.marker") + "</Plugin>");
+			// an older, larger installer of the same name
+			Directory.CreateDirectory(_SourceDir);
+			File.WriteAllBytes(Path.Combine(_SourceDir,"tool.exe"),new byte[100000]);
 
 			Check(new UpdateClient(_Url));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(_ServerDir,"plugins","tool.exe")),File.ReadAllBytes(Path.Combine(_SourceDir,"tool.exe")));
 			Assert.Equal("fileplugin",WaitForLog("fileplugin"));
 			Assert.Equal("regplugin",WaitForLog("regplugin"));
 			Assert.False(File.Exists(Path.Combine(_SourceDir,"none.exe")));
@@ -190,6 +213,20 @@ namespace Dalmemex.Tools.Tests
 				GlobalProxySelection.Select = new WebProxy(_Url.Replace("/updateservice",""));
 				Check(new UpdateClient(true));
 				Assert.True(File.Exists(Path.Combine(_SourceDir,"app.txt")));
+
+				// a file that can't be replaced (immutable, as a file in use on Windows) stops the update without a dialog
+				WriteFile(Path.Combine(_AppDir,"app.txt"),"app 2",ServerTime);
+				Process.Start("chattr","+i " + Path.Combine(_SourceDir,"app.txt")).WaitForExit();
+				try
+				{
+					Check(new UpdateClient(true));
+					Assert.Equal(0,_Updated);
+					Assert.Equal("app",File.ReadAllText(Path.Combine(_SourceDir,"app.txt")));
+				}
+				finally
+				{
+					Process.Start("chattr","-i " + Path.Combine(_SourceDir,"app.txt")).WaitForExit();
+				}
 
 				Directory.Delete(_SourceDir,true);
 				GlobalProxySelection.Select = new WebProxy(StartService("user","secret"));
@@ -217,7 +254,13 @@ namespace Dalmemex.Tools.Tests
 			File.WriteAllText(Path.Combine(_Root,"b.txt"),"second");
 			UpdateClient uc = new UpdateClient(_Url);
 			List<double> progress = new List<double>();
-			uc.OnUploadFile += delegate(double dPercent) { progress.Add(dPercent); };
+			uc.OnUploadFile += delegate(double dPercent)
+			{
+				progress.Add(dPercent);
+				// the second part is sent again: it must keep its number
+				if(progress.Count == 2)
+					throw new IOException("progress display failed");
+			};
 
 			Assert.True(uc.UploadFile("7","42",Path.Combine(_Root,"large.bin"),false));
 			Assert.True(progress.Count > 1);
