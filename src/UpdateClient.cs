@@ -411,8 +411,8 @@ namespace Dalmemex.Tools
 				string Key=m.Groups[1].Value;
 				if(Key.ToLower()=="system32")
 				{
-					// prüfen windows bzw. windows\system32
-					string Pfad1 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+					// Systemverzeichnis, z.B. windows\system32
+					string Pfad1 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
 					Pfad = Pfad.Replace("%" + Key + "%",Pfad1);
 				}
 				else
@@ -521,6 +521,7 @@ namespace Dalmemex.Tools
 
 		private int DecodeZipAndSave(byte[] bData, string FileName, DateTime LastWriteTime)
 		{
+			System.IO.FileStream fstream = null;
 			try
 			{
 				MemoryStream iStream = new MemoryStream(bData);
@@ -577,7 +578,7 @@ namespace Dalmemex.Tools
 				}
 				
 				// Datei öffnen hauptteil
-				System.IO.FileStream fstream = File.OpenWrite(FileName);
+				fstream = File.OpenWrite(FileName);
 			
 				while((count = inS.Read(data, 0, cDataSize))!=0)
 				{
@@ -592,6 +593,9 @@ namespace Dalmemex.Tools
 			}
 			catch(Exception ex)
 			{
+				// Datei schließen, sonst bleibt sie für den zweiten Versuch gesperrt
+				if(fstream != null)
+					fstream.Close();
 				Debug.ShowErrorDialog(ex);
 			}
 			return 0; 
@@ -709,9 +713,15 @@ namespace Dalmemex.Tools
 		{
 			bool rc = false;
 			string zipFile=PackFile(strFiels ,ShadowCopy);
-			rc = this.TransferFile(strAppId,CustId,zipFile);
-			// temp. ZIP-Datei löschen
-			System.IO.File.Delete(zipFile);
+			try
+			{
+				rc = this.TransferFile(strAppId,CustId,zipFile);
+			}
+			finally
+			{
+				// temp. ZIP-Datei löschen, auch wenn das Senden fehlschlägt
+				System.IO.File.Delete(zipFile);
+			}
 			return rc;
 		}
 		/// <summary>
