@@ -23,7 +23,7 @@ namespace Dalmemex.Tools
 {
 	public class UpdateClient
 	{
-		private const int WS_SHOWNORMAL = 1;
+		private const int SW_SHOWNORMAL = 1;
 		#region Event-Definitionen
 
 		public delegate void EventUploadFile(double dPercent);
@@ -152,7 +152,7 @@ namespace Dalmemex.Tools
 
 		public static void HandleRunningInstance (Process instance)
 		{
-			ShowWindowAsync(instance.MainWindowHandle, WS_SHOWNORMAL);
+			ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL);
 			SetForegroundWindow(instance.MainWindowHandle);
 		}
 		#endregion
