@@ -334,12 +334,12 @@ namespace Dalmemex.Tools
 		}
 		private void DownloadPluginFile(string Url,string dest)
 		{
-			const int iKB100 = 100000000;
+			const int iMB100 = 100000000;
 			System.Net.WebRequest wr = WebRequest.Create(Url);
 			System.Net.WebResponse ws = wr.GetResponse();
 			System.IO.Stream ds = ws.GetResponseStream();
 			// keine content length
-			long iMaximum = iKB100;
+			long iMaximum = iMB100;
 			if(ws.ContentLength > 0)
 				iMaximum=ws.ContentLength;
 			// Antwort schließen, sonst bleibt die Verbindung belegt und der nächste Download wartet bis zum Timeout
