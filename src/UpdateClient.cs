@@ -337,7 +337,6 @@ namespace Dalmemex.Tools
 			const int iMB100 = 100000000;
 			System.Net.WebRequest wr = WebRequest.Create(Url);
 			System.Net.WebResponse ws = wr.GetResponse();
-			System.IO.Stream ds = ws.GetResponseStream();
 			// keine content length
 			long iMaximum = iMB100;
 			if(ws.ContentLength > 0)
@@ -400,8 +399,6 @@ namespace Dalmemex.Tools
 		{
 			Regex r = new Regex("%(.*)%",RegexOptions.IgnoreCase);
 			Match m = r.Match(Pfad);
-			// alle Specialfolder Namen parsen
-			System.Environment.SpecialFolder sf=new Environment.SpecialFolder();
 			
 			if(m.Success)
 			{
